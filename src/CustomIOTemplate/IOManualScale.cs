@@ -263,6 +263,8 @@ namespace PCManualScale.CustomIOTemplate
                         //未收到数据再次写入
                         if (!isWSeriesComplete)
                         {
+                            //放弃未应答的写入，释放读写标志，否则重写与读取都将永远等待
+                            isWSeriesComplete = true;
                             using (BackgroundWorker bw = new BackgroundWorker())
                             {
                                 bw.DoWork += new DoWorkEventHandler(delegate (object send, DoWorkEventArgs args)

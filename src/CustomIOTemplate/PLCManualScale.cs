@@ -268,6 +268,9 @@ namespace PCManualScale.CustomIOTemplate
                         // limit.
                         if (!isWSeriesComplete)
                         {
+                            // The unanswered write is given up, so the retry and the poll loop
+                            // are not left waiting for it forever.
+                            isWSeriesComplete = true;
                             // The completed handler disposes the worker once the retry has run.
                             RunWorkerCompletedEventHandler a = null;
                             using (BackgroundWorker b = new BackgroundWorker())
