@@ -23,15 +23,22 @@ namespace PCManualScale
 
             decimal? weight = null;
             bool? scaleState = null;
+            //实时重量与计量台状态只在变化时显示
             scale.ERealWeight += w =>
             {
                 if (weight != w)
-                    Console.WriteLine("weight: {0} kg", weight = w);
+                {
+                    weight = w;
+                    Console.WriteLine("weight: {0} kg", w);
+                }
             };
             scale.ERealState += state =>
             {
                 if (scaleState != state)
-                    Console.WriteLine((scaleState = state) == true ? "scale online" : "scale offline");
+                {
+                    scaleState = state;
+                    Console.WriteLine(state ? "scale online" : "scale offline");
+                }
             };
             manualScale.EPLCState += state => Console.WriteLine(state ? "PLC online" : "PLC offline");
             scale.EZeroingCompleted += state => Console.WriteLine("zeroing done");
