@@ -13,6 +13,9 @@ namespace PCManualScale
     /// </summary>
     public class Program
     {
+        /// <summary>键入命令说明</summary>
+        private const string Commands = "commands: start, stop, tare, light <name>, quit";
+
         public static void Main(string[] args)
         {
             SystemSetting systemSetting = Load<SystemSetting>("SystemSetting.xml");
@@ -67,7 +70,7 @@ namespace PCManualScale
             manualScale.EWeightConform += state => scale.WeighingStop();
             manualScale.EWeighingLightSignalEnd += signal => Console.WriteLine("light: {0}", signal);
 
-            Console.WriteLine("commands: start, stop, tare, light <name>, quit");
+            Console.WriteLine(Commands);
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
@@ -86,7 +89,7 @@ namespace PCManualScale
                 else if (words[0] == "light")
                     Console.WriteLine("lights: " + string.Join(", ", Enum.GetNames<WeighingLightSignalEnum>()));
                 else
-                    Console.WriteLine("commands: start, stop, tare, light <name>, quit");
+                    Console.WriteLine(Commands);
             }
             manualScale.WindowsClose = true;
         }
