@@ -118,8 +118,8 @@ namespace PCManualScale.CustomIOTemplate
         {
             try
             {
-                // If "WeightConfirm" is missing, dRealTimeSignal is null, and the poll loop throws
-                // inside the worker.
+                // If "WeightConfirm" is missing, dRealTimeSignal is null, and each poll throws and
+                // is logged.
                 dRealTimeSignal = gRealTimeValue.listDevices.Where(t => t.Title == "WeightConfirm").FirstOrDefault();
 
                 BackgroundWorker bw = new BackgroundWorker();
@@ -127,13 +127,21 @@ namespace PCManualScale.CustomIOTemplate
                 {
                     // Each 500 ms a coil read is issued, but only if no light write is awaiting
                     // acknowledgement. isRSeries is set before the request so the writer in
-                    // WriteWeighingLightSignal waits for the reply.
+                    // WriteWeighingLightSignal waits for the reply. A failed read is logged and
+                    // the next one is issued as usual.
                     while (!WindowsClose)
                     {
-                        if (isWSeriesComplete)
+                        try
                         {
-                            isRSeries = true;
-                            RModbusProtocol.ReadSeriesData(deviceService.IP, deviceService.Port, deviceService.StationNo, CommandCode.ReadInCoil, dRealTimeSignal.IO_Address, dRealTimeSignal.Length);
+                            if (isWSeriesComplete)
+                            {
+                                isRSeries = true;
+                                RModbusProtocol.ReadSeriesData(deviceService.IP, deviceService.Port, deviceService.StationNo, CommandCode.ReadInCoil, dRealTimeSignal.IO_Address, dRealTimeSignal.Length);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.GetIns().WriteErrorLog(ex, Log.LogType.Error, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
                         }
                         System.Threading.Thread.Sleep(500);
                     }

@@ -135,12 +135,12 @@ namespace PCManualScale.CustomIOTemplate
                 {
                     Task task = new Task(() =>
                     {
-                        // If no device is titled "WeightConfirm", dWeightConfirm is null. The
-                        // first poll then throws, and the exception handler ends this loop.
+                        // If no device is titled "WeightConfirm", dWeightConfirm is null. Each
+                        // poll then throws; the error is logged and the loop goes on.
                         Device dWeightConfirm = gRealTimeValue.listDevices.Where(t => t.Title == "WeightConfirm").FirstOrDefault();
-                        try
+                        while (!WindowsClose)
                         {
-                            while (!WindowsClose)
+                            try
                             {
                                 // A poll is sent only when no write or mixed read/write is still
                                 // pending. This keeps commands from interleaving on the shared
@@ -152,12 +152,12 @@ namespace PCManualScale.CustomIOTemplate
                                     isRSeries = true;
                                     fatekRS232Protocol.ReadSeriesData(netServer, CommandCode.RS, dWeightConfirm.IO_Address, dWeightConfirm.Length);
                                 }
-                                Thread.Sleep(500);
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
+                            catch (Exception ex)
+                            {
+                                Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
+                            }
+                            Thread.Sleep(500);
                         }
                     });
                     task.Start();

@@ -22,7 +22,7 @@ namespace PCManualScale.CustomScale
         public PlatformScale(SerialPortModel _serialPortModel)
         {
             // Any failure while building timers or opening the port is logged and swallowed, so
-            // the object can exist with a closed or null port and no offline watcher running.
+            // the object can exist with a closed or null port.
             try
             {
                 arrLog = new System.Collections.ArrayList();
@@ -49,12 +49,12 @@ namespace PCManualScale.CustomScale
 
                 // Parity and stop bits are stored as integers in the model and cast straight to
                 // the System.IO.Ports enums, so the stored values must match those enum values.
+                // The offline watcher starts before the port is built and opened, so a port that
+                // cannot be opened is reported offline.
+                TestScalePortState();
                 scalePort = new ScalePort(serialPortModel.PortName, serialPortModel.BaudRate, (System.IO.Ports.Parity)serialPortModel.Parity, serialPortModel.DataBits, (System.IO.Ports.StopBits)serialPortModel.StopBits);
                 scalePort.DataReceived += new DataReceivedArgs(scalePort_DataReceived);
                 scalePort.Open();
-                // The offline watcher starts only after the port is opened; if Open throws, it
-                // never starts and no offline state is ever reported.
-                TestScalePortState();
             }
             catch (System.Exception ex)
             {
@@ -486,9 +486,9 @@ namespace PCManualScale.CustomScale
         {
             try
             {
-                // Stopping has effect only after the zero wait has finished; a call during the
-                // wait does nothing, and the weighing-completed event is raised at most once per
-                // weighing.
+                // After the zero wait, stopping confirms the weighing, and the weighing-completed
+                // event is raised at most once per weighing; during the wait it cancels the
+                // weighing without a result.
                 if (ScaleMetering && IsZeroing)
                 {
                     // Clearing both flags ends the WeighingJudge loop and stops the hold handler
@@ -499,6 +499,11 @@ namespace PCManualScale.CustomScale
                     WeighStableTimes.Stop();
                     //通知上位机验证返回
                     if (EWeightUpLoadCompleted != null) EWeightUpLoadCompleted(RealWeight);
+                }
+                else
+                {
+                    //零点等待中停止：结束等待，取消本次计量
+                    ScaleMetering = false;
                 }
             }
             catch (System.Exception ex)

@@ -58,7 +58,7 @@ namespace PCManualScale.Tests
         }
 
         [Fact]
-        public void WeighingStopDoesNothingDuringTheZeroWaitThenReportsOnce()
+        public void WeighingStopCancelsDuringTheZeroWaitThenReportsOnce()
         {
             using (Devices devices = new Devices())
             {
@@ -74,10 +74,13 @@ namespace PCManualScale.Tests
                 scale.WeighingStart();
                 Thread.Sleep(500);
                 scale.WeighingStop();
+                //取消的计量在零点后不再继续
+                devices.Scale.Load = 0m;
+                Thread.Sleep(1000);
                 Assert.False(zeroed);
                 Assert.Empty(weighed);
 
-                devices.Scale.Load = 0m;
+                scale.WeighingStart();
                 Assert.True(SpinWait.SpinUntil(() => zeroed, 3000));
                 devices.Scale.Load = 5m;
                 Assert.True(SpinWait.SpinUntil(() => weight == 5m, 3000));
