@@ -47,11 +47,11 @@ namespace PCManualScale.CustomScale
                 WeightUnderRangeTimes.stableTimesModel = new StableTimesModel();
                 WeightUnderRangeTimes.StableTimesReadCompleted += new Action<object>(WeightUnderRangeTimes_StableTimesCompleted);
 
-                // Parity and stop bits are stored as integers in the model and cast straight to
-                // the System.IO.Ports enums, so the stored values must match those enum values.
                 // The offline watcher starts before the port is built and opened, so a port that
                 // cannot be opened is reported offline.
                 TestScalePortState();
+                // Parity and stop bits are stored as integers in the model and cast straight to
+                // the System.IO.Ports enums, so the stored values must match those enum values.
                 scalePort = new ScalePort(serialPortModel.PortName, serialPortModel.BaudRate, (System.IO.Ports.Parity)serialPortModel.Parity, serialPortModel.DataBits, (System.IO.Ports.StopBits)serialPortModel.StopBits);
                 scalePort.DataReceived += new DataReceivedArgs(scalePort_DataReceived);
                 scalePort.Open();
