@@ -16,13 +16,13 @@ namespace PCManualScale.CustomIOTemplate
     {
         private Group gRealTimeValue;
         private Group gWeighingLight;
-        private ModbusProtocol RModbusProtocol;
+        private ModbusProtocol modbusProtocol;
         private Device dRealTimeSignal;
         private WeighingLightSignalEnum _weighingLightSignal;
 
         bool IOLineState = false;
         /// <summary>
-        /// The order matters here. PLCInitLoad must resolve the groups and create RModbusProtocol
+        /// The order matters here. PLCInitLoad must resolve the groups and create modbusProtocol
         /// before GetRealTimeSignal looks up WeightConfirm and starts polling. An exception in any
         /// step is logged, and the later steps are skipped.
         /// </summary>
@@ -50,11 +50,11 @@ namespace PCManualScale.CustomIOTemplate
                 gRealTimeValue = deviceService.listGroups.Where(g => g.Name == "RealTime").ToList().FirstOrDefault();
                 gWeighingLight = deviceService.listGroups.Where(g => g.Name == "WeighingLight").ToList().FirstOrDefault();
 
-                RModbusProtocol = new ModbusProtocol();
+                modbusProtocol = new ModbusProtocol();
                 // One protocol instance serves both reads and writes, so the completion handlers
                 // are attached once, here.
-                RModbusProtocol.ReadSeriesDataComplete += RModbusProtocol_ReadSeriesDataComplete;
-                RModbusProtocol.WriteSeriesDataComplete += WModbusProtocol_WriteSeriesDataComplete;
+                modbusProtocol.ReadSeriesDataComplete += modbusProtocol_ReadSeriesDataComplete;
+                modbusProtocol.WriteSeriesDataComplete += modbusProtocol_WriteSeriesDataComplete;
             }
             catch (Exception ex)
             {
@@ -71,7 +71,7 @@ namespace PCManualScale.CustomIOTemplate
             {
                 // This is an endless background loop with no stop condition, so it runs for the
                 // life of the process.
-                Task _task = new Task(() =>
+                Task task = new Task(() =>
                 {
                     while (true)
                     {
@@ -106,7 +106,7 @@ namespace PCManualScale.CustomIOTemplate
                         System.Threading.Thread.Sleep(1000);
                     }
                 });
-                _task.Start();
+                task.Start();
             }
             catch (Exception ex)
             {
@@ -136,7 +136,7 @@ namespace PCManualScale.CustomIOTemplate
                             if (isWSeriesComplete)
                             {
                                 isRSeries = true;
-                                RModbusProtocol.ReadSeriesData(deviceService.IP, deviceService.Port, deviceService.StationNo, CommandCode.ReadInCoil, dRealTimeSignal.IO_Address, dRealTimeSignal.Length);
+                                modbusProtocol.ReadSeriesData(deviceService.IP, deviceService.Port, deviceService.StationNo, CommandCode.ReadInCoil, dRealTimeSignal.IO_Address, dRealTimeSignal.Length);
                             }
                         }
                         catch (Exception ex)
@@ -158,49 +158,43 @@ namespace PCManualScale.CustomIOTemplate
             }
         }
 
-        private void RModbusProtocol_ReadSeriesDataComplete(object sender, Dictionary<string, string> pointValue)
+        private void modbusProtocol_ReadSeriesDataComplete(object sender, Dictionary<string, string> pointValue)
         {
             // Clearing isRSeries before anything else lets a pending light write proceed even when
             // the reply is empty or the parsing below throws.
             try
             {
-                try
+                isRSeries = false;
+                // Any non-empty reply counts as proof that the PLC link is alive, whatever
+                // values it carries.
+                if (pointValue.Count > 0)
                 {
-                    isRSeries = false;
-                    // Any non-empty reply counts as proof that the PLC link is alive, whatever
-                    // values it carries.
-                    if (pointValue.Count > 0)
-                    {
-                        IOLineState = true;
-                        PLCState = true;
+                    IOLineState = true;
+                    PLCState = true;
 
-                        foreach (string keyName in pointValue.Keys)
+                    foreach (string keyName in pointValue.Keys)
+                    {
+                        foreach (Device device in this.gRealTimeValue.listDevices)
                         {
-                            foreach (Device device in this.gRealTimeValue.listDevices)
+                            // Reply keys are matched against device IO_Address. Only the
+                            // "WeightConfirm" title updates state, and other addresses in the
+                            // group are ignored.
+                            if (keyName == device.IO_Address)
                             {
-                                // Reply keys are matched against device IO_Address. Only the
-                                // "WeightConfirm" title updates state, and other addresses in the
-                                // group are ignored.
-                                if (keyName == device.IO_Address)
+                                switch (device.Title)
                                 {
-                                    switch (device.Title)
-                                    {
-                                        case "WeightConfirm":
-                                            WeightConformValue = pointValue[keyName] == "1";  //用当前值判断不可靠，值可能会被修改（极端情况下），读取时间很短时，程序运行时间会超过读取时间
-                                            break;
-                                    }
+                                    case "WeightConfirm":
+                                        WeightConformValue = pointValue[keyName] == "1";  //用当前值判断不可靠，值可能会被修改（极端情况下），读取时间很短时，程序运行时间会超过读取时间
+                                        break;
                                 }
                             }
                         }
                     }
                 }
-                catch (Exception ex)
-                {
-                    Log.GetIns().WriteErrorLog(ex, Log.LogType.Error, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
-                }
             }
-            finally
+            catch (Exception ex)
             {
+                Log.GetIns().WriteErrorLog(ex, Log.LogType.Error, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
             }
         }
 
@@ -235,7 +229,7 @@ namespace PCManualScale.CustomIOTemplate
                             if (!isRSeries && isWSeriesComplete)
                             {
                                 isWSeriesComplete = false;
-                                RModbusProtocol.WriteSeriesData(deviceService.IP, deviceService.Port, deviceService.StationNo, CommandCode.WriteOutMultiCoil, dLight.IO_Address, sLightSignalArr);
+                                modbusProtocol.WriteSeriesData(deviceService.IP, deviceService.Port, deviceService.StationNo, CommandCode.WriteOutMultiCoil, dLight.IO_Address, sLightSignalArr);
                                 break;
                             }
                             else
@@ -246,7 +240,7 @@ namespace PCManualScale.CustomIOTemplate
                         }
 
                         //判断指令是否写入成功，调用写入进程不关心是否写入成功（避免动作卡顿），采用未收到数据再次写入
-                        using (Task task1 = new Task(() =>
+                        using (Task waitTask = new Task(() =>
                         {
                             int i = 0;
                             // This waits up to 20 iterations of 100 ms, about 2 seconds, for the
@@ -263,9 +257,9 @@ namespace PCManualScale.CustomIOTemplate
                             }
                         }))
                         {
-                            task1.Start();
+                            waitTask.Start();
                             //task没有执行完毕时，阻塞主进程
-                            task1.Wait();
+                            waitTask.Wait();
                         }
 
                         //未收到数据再次写入
@@ -303,7 +297,7 @@ namespace PCManualScale.CustomIOTemplate
             }
         }
 
-        private void WModbusProtocol_WriteSeriesDataComplete(object sender, Dictionary<string, string> pointValue)
+        private void modbusProtocol_WriteSeriesDataComplete(object sender, Dictionary<string, string> pointValue)
         {
             try
             {
