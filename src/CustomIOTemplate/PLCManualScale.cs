@@ -67,10 +67,10 @@ namespace PCManualScale.CustomIOTemplate
                 netServer.DataBits = systemSetting.PLCSerialPort.DataBits;
                 netServer.StopBits = systemSetting.PLCSerialPort.StopBits;
                 // Falls back to station 1 when StationNo is not an integer.
-                int b = 1;
-                if (!int.TryParse(deviceService.StationNo, out b))
-                    b = 1;
-                netServer.StationNo = b;
+                int stationNo = 1;
+                if (!int.TryParse(deviceService.StationNo, out stationNo))
+                    stationNo = 1;
+                netServer.StationNo = stationNo;
 
                 fatekRS232Protocol = new FatekRS232Protocol();
                 // Both handlers are attached before any polling starts, so no reply arrives
@@ -248,7 +248,7 @@ namespace PCManualScale.CustomIOTemplate
 
                         // This waits up to 2000 ms, checked every 100 ms, for the write-complete
                         // handler to set isWSeriesComplete.
-                        using (Task task2 = new Task(() =>
+                        using (Task waitTask = new Task(() =>
                         {
                             for (int i = 0; i * 100 < 2000; i++)
                             {
@@ -260,8 +260,8 @@ namespace PCManualScale.CustomIOTemplate
                             }
                         }))
                         {
-                            task2.Start();
-                            task2.Wait();
+                            waitTask.Start();
+                            waitTask.Wait();
                         }
                         // On timeout, the same signal is written again from a BackgroundWorker. A
                         // failing write keeps retrying this way, once every 2 s or more, with no
@@ -271,25 +271,19 @@ namespace PCManualScale.CustomIOTemplate
                             // The unanswered write is given up, so the retry and the poll loop
                             // are not left waiting for it forever.
                             isWSeriesComplete = true;
-                            // The completed handler disposes the worker once the retry has run.
-                            RunWorkerCompletedEventHandler a = null;
-                            using (BackgroundWorker b = new BackgroundWorker())
+                            using (BackgroundWorker bw = new BackgroundWorker())
                             {
-                                DoWorkEventHandler asyn = new DoWorkEventHandler((object send, DoWorkEventArgs args) =>
+                                bw.DoWork += new DoWorkEventHandler((object send, DoWorkEventArgs args) =>
                                 {
                                     arrLog.Clear();
                                     arrLog.Add("写入超时再次写入");
                                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription<LogTypeEnum>(LogTypeEnum.IOManualScaleLog));
                                     WriteWeighingLightSignal(weighingLightSignal);
                                 });
-                                b.DoWork += asyn;
-                                if (a == null)
-                                    a = delegate(object send, RunWorkerCompletedEventArgs args) { b.Dispose(); };
-                                b.RunWorkerCompleted += a;
-                                b.RunWorkerAsync();
+                                // The completed handler disposes the worker once the retry has run.
+                                bw.RunWorkerCompleted += delegate(object send, RunWorkerCompletedEventArgs args) { bw.Dispose(); };
+                                bw.RunWorkerAsync();
                             }
-                            // Returns at once, because the retry runs on its own thread.
-                            return;
                         }
                     }
                     catch (Exception ex)
@@ -337,7 +331,7 @@ namespace PCManualScale.CustomIOTemplate
                             arrLog.Clear();
                             arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr).ToString()));
                             Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription<LogTypeEnum>(LogTypeEnum.IOManualScaleLog));
-                            Task taskTemp = new Task(() =>
+                            Task task = new Task(() =>
                             {
                                 try
                                 {
@@ -350,7 +344,7 @@ namespace PCManualScale.CustomIOTemplate
                                     Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
                                 }
                             });
-                            taskTemp.Start();
+                            task.Start();
                             break;
                     }
                 }
