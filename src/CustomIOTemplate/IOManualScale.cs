@@ -47,8 +47,8 @@ namespace PCManualScale.CustomIOTemplate
             {
                 // FirstOrDefault yields null when no group of that name exists. In that case the
                 // later lookups throw, and the exception is logged.
-                gRealTimeValue = deviceService.listGroups.Where(g => g.Name == "RealTime").ToList().FirstOrDefault();
-                gWeighingLight = deviceService.listGroups.Where(g => g.Name == "WeighingLight").ToList().FirstOrDefault();
+                gRealTimeValue = deviceService.listGroups.Where(g => g.Name == "RealTime").FirstOrDefault();
+                gWeighingLight = deviceService.listGroups.Where(g => g.Name == "WeighingLight").FirstOrDefault();
 
                 modbusProtocol = new ModbusProtocol();
                 // One protocol instance serves both reads and writes, so the completion handlers
@@ -210,7 +210,7 @@ namespace PCManualScale.CustomIOTemplate
                 // turn off a barcode light afterwards. A later call overwrites it.
                 _weighingLightSignal = weighingLightSignal;
                 arrLog.Clear();
-                arrLog.Add(string.Format("写入称量状态指示灯-{0}", string.Join(",",sLightSignalArr).ToString()));
+                arrLog.Add(string.Format("写入称量状态指示灯-{0}", string.Join(",",sLightSignalArr)));
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
                 // Every light write is sent to the "RedLight" device address, using
                 // sLightSignalArr as the coil values.
@@ -307,7 +307,7 @@ namespace PCManualScale.CustomIOTemplate
                 if (pointValue[pointValue.Keys.FirstOrDefault()] == "0")
                 {
                     arrLog.Clear();
-                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",",sLightSignalArr).ToString()));
+                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",",sLightSignalArr)));
                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
                     // Setting this releases both the waiting writer and the read poller.
                     isWSeriesComplete = true;
@@ -318,7 +318,7 @@ namespace PCManualScale.CustomIOTemplate
                         case WeighingLightSignalEnum.YellowLight:
                         case WeighingLightSignalEnum.AllLightOFF:
                             arrLog.Clear();
-                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr).ToString()));
+                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr)));
                             Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
                             WriteWeighingLightSignalEnd();
                             break;
@@ -328,7 +328,7 @@ namespace PCManualScale.CustomIOTemplate
                         case WeighingLightSignalEnum.BarcodeError:
                         case WeighingLightSignalEnum.BarcodeSuc:
                             arrLog.Clear();
-                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr).ToString()));
+                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr)));
                             Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
                             Task task = new Task(() =>
                             {
@@ -350,7 +350,7 @@ namespace PCManualScale.CustomIOTemplate
                 else
                 {
                     arrLog.Clear();
-                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 失败", string.Join(",", sLightSignalArr).ToString()));
+                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 失败", string.Join(",", sLightSignalArr)));
                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription(LogTypeEnum.IOManualScaleLog));
                     ////写入失败
                 }

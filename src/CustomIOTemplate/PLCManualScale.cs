@@ -56,9 +56,9 @@ namespace PCManualScale.CustomIOTemplate
 
                 // FirstOrDefault returns null when no group has this name. GetRealTimeSignal then
                 // starts no polling, and the watchdog marks the PLC offline.
-                gRealTimeValue = deviceService.listGroups.Where(g => g.Name == "RealTime").ToList().FirstOrDefault();
+                gRealTimeValue = deviceService.listGroups.Where(g => g.Name == "RealTime").FirstOrDefault();
 
-                gWeighingLight = deviceService.listGroups.Where(g => g.Name == "WeighingLight").ToList().FirstOrDefault();
+                gWeighingLight = deviceService.listGroups.Where(g => g.Name == "WeighingLight").FirstOrDefault();
 
                 netServer = new NetServer();
                 netServer.PortName = systemSetting.PLCSerialPort.PortName;
@@ -219,7 +219,7 @@ namespace PCManualScale.CustomIOTemplate
                 // successful write.
                 _weighingLightSignal = weighingLightSignal;
                 arrLog.Clear();
-                arrLog.Add(string.Format("写入称量状态指示灯-{0}", string.Join(",", sLightSignalArr).ToString()));
+                arrLog.Add(string.Format("写入称量状态指示灯-{0}", string.Join(",", sLightSignalArr)));
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription<LogTypeEnum>(LogTypeEnum.IOManualScaleLog));
 
                 dLight = gWeighingLight.listDevices.Where(t => t.Title == "RedLight").FirstOrDefault();
@@ -309,7 +309,7 @@ namespace PCManualScale.CustomIOTemplate
                 if (pointValue[pointValue.Keys.FirstOrDefault()] == "0")
                 {
                     arrLog.Clear();
-                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr).ToString()));
+                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr)));
                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription<LogTypeEnum>(LogTypeEnum.IOManualScaleLog));
                     // Setting this releases the waiting writer and the poll loop.
                     isWSeriesComplete = true;
@@ -320,7 +320,7 @@ namespace PCManualScale.CustomIOTemplate
                         case WeighingLightSignalEnum.YellowLight:
                         case WeighingLightSignalEnum.AllLightOFF:
                             arrLog.Clear();
-                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr).ToString()));
+                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr)));
                             Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription<LogTypeEnum>(LogTypeEnum.IOManualScaleLog));
                             WriteWeighingLightSignalEnd();
                             break;
@@ -329,7 +329,7 @@ namespace PCManualScale.CustomIOTemplate
                         case WeighingLightSignalEnum.BarcodeError:
                         case WeighingLightSignalEnum.BarcodeSuc:
                             arrLog.Clear();
-                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr).ToString()));
+                            arrLog.Add(string.Format("写入称量状态指示灯-{0} 成功", string.Join(",", sLightSignalArr)));
                             Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription<LogTypeEnum>(LogTypeEnum.IOManualScaleLog));
                             Task task = new Task(() =>
                             {
@@ -351,7 +351,7 @@ namespace PCManualScale.CustomIOTemplate
                 else
                 {
                     arrLog.Clear();
-                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 失败", string.Join(",", sLightSignalArr).ToString()));
+                    arrLog.Add(string.Format("写入称量状态指示灯-{0} 失败", string.Join(",", sLightSignalArr)));
                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Handshake, TypeHelper.GetIns().GetDescription<LogTypeEnum>(LogTypeEnum.IOManualScaleLog));
                 }
             }
