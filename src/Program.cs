@@ -67,7 +67,7 @@ namespace PCManualScale
                 manualScale.ChangeWeighingLightSignal(WeighingLightSignalEnum.AllLightOFF);
                 scale.WeighingT();
             };
-            manualScale.EWeightConform += state => scale.WeighingStop();
+            manualScale.EWeightConfirm += state => scale.WeighingStop();
             manualScale.EWeighingLightSignalEnd += signal => Console.WriteLine("light: {0}", signal);
 
             Console.WriteLine(Commands);

@@ -184,7 +184,7 @@ namespace PCManualScale.CustomIOTemplate
                                 switch (device.Title)
                                 {
                                     case "WeightConfirm":
-                                        WeightConformValue = pointValue[keyName] == "1";  //用当前值判断不可靠，值可能会被修改（极端情况下），读取时间很短时，程序运行时间会超过读取时间
+                                        WeightConfirmValue = pointValue[keyName] == "1";  //用当前值判断不可靠，值可能会被修改（极端情况下），读取时间很短时，程序运行时间会超过读取时间
                                         break;
                                 }
                             }

@@ -22,7 +22,7 @@ namespace PCManualScale.CustomIOTemplate
         /// <summary>PLC 连接状态变化</summary>
         public event StateArgs EPLCState;
         /// <summary>重量确认按钮按下</summary>
-        public event StateArgs EWeightConform;
+        public event StateArgs EWeightConfirm;
         /// <summary>称量指示灯写入成功，参数为指示灯当前信号</summary>
         public event Action<WeighingLightSignalEnum> EWeighingLightSignalEnd;
         #endregion
@@ -44,7 +44,7 @@ namespace PCManualScale.CustomIOTemplate
         /// <summary>程序关闭，结束轮询</summary>
         public bool WindowsClose = false;
         private bool _PLCState = false;
-        private bool _WeightConformValue = false;
+        private bool _WeightConfirmValue = false;
         #endregion
         #region 方法
         /// <summary>
@@ -66,15 +66,15 @@ namespace PCManualScale.CustomIOTemplate
         /// <summary>
         /// 重量确认按钮值，由 0 变 1 时通知一次
         /// </summary>
-        public bool WeightConformValue
+        public bool WeightConfirmValue
         {
-            get { return _WeightConformValue; }
+            get { return _WeightConfirmValue; }
             set
             {
-                bool pressed = value && !_WeightConformValue;
-                _WeightConformValue = value;
-                if (pressed && EWeightConform != null)
-                    EWeightConform(true);
+                bool pressed = value && !_WeightConfirmValue;
+                _WeightConfirmValue = value;
+                if (pressed && EWeightConfirm != null)
+                    EWeightConfirm(true);
             }
         }
         /// <summary>

@@ -192,7 +192,7 @@ namespace PCManualScale.CustomIOTemplate
                                     case "WeightConfirm":
                                         // The PLC reports the point as a string, and only "1"
                                         // means the operator confirmed the weight.
-                                        WeightConformValue = (pointValue[key] == "1");
+                                        WeightConfirmValue = (pointValue[key] == "1");
                                         break;
                                 }
                             }
