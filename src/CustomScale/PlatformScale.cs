@@ -520,9 +520,8 @@ namespace PCManualScale.CustomScale
         {
             // The base class cannot parse frames, so every reading is zero unless a derived scale
             // overrides this.
-            decimal weight = 0;
             //使用不同秤时，在实体计量秤类中重载
-            return weight;
+            return 0;
         }
         /// <summary>
         /// 手动扣重

@@ -10,8 +10,8 @@ namespace PCManualScale.CustomScale
     /// </summary>
     public class PlatformScaleBig : PlatformScale
     {
-        public PlatformScaleBig(SerialPortModel SerialPortModel)
-            : base(SerialPortModel)
+        public PlatformScaleBig(SerialPortModel _serialPortModel)
+            : base(_serialPortModel)
         {
             try
             {
