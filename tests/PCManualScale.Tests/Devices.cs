@@ -23,10 +23,14 @@ namespace PCManualScale.Tests
         public PlcStandIn Plc = new PlcStandIn();
         private readonly List<Process> socats = new List<Process>();
 
-        public Devices(string dir = null, int modbusPort = 0)
+        static Devices()
         {
             //每个计量秤与 IO 模板的轮询循环终身占用线程池线程，测试进程中会越积越多
             ThreadPool.SetMinThreads(64, 64);
+        }
+
+        public Devices(string dir = null, int modbusPort = 0)
+        {
             Dir = dir ?? Directory.CreateTempSubdirectory("pcmanualscale").FullName;
             Directory.CreateDirectory(Dir);
             foreach (string name in new[] { "scale", "plc" })
